@@ -70,6 +70,7 @@ namespace DT32_Configurator
         private void MeasurementLoop()
         {
             bool er=false;
+            bool search = false;
             ErrorCount = 0;
             while (_process == true)
             {
@@ -99,7 +100,9 @@ namespace DT32_Configurator
                             dt32.op = OperationDT32.WriteSetting1;
                         }
                         // Если нужно Найти адрес устройства
-                        if (SearchAddr == true)
+                        // Read once: a search set during a request starts with the next one.
+                        search = SearchAddr;
+                        if (search == true)
                         {
                             tm_addr = SearchCurrentAddr;
                             dt32.op = OperationDT32.ReadTemperature1;
@@ -261,7 +264,7 @@ namespace DT32_Configurator
                         PortOpen = transport.IsOpen;
                         // During a search, a failed reply moves to the next address up to 255. The
                         // first address that answers ends the search with SearchAddrOk set.
-                        if (SearchAddr == true)
+                        if (search == true)
                         {
                             if (error == true)
                             {
@@ -295,7 +298,7 @@ namespace DT32_Configurator
 
         /// <summary>
         /// Opens the port and starts the poll thread. If the port cannot be opened, _process is
-        /// cleared and no thread starts.
+        /// cleared, ErrorConnect is raised and no thread starts.
         /// </summary>
         public void Start()
         {
@@ -309,6 +312,8 @@ namespace DT32_Configurator
             catch (Exception)
             {
                 _process = false;
+                if (ErrorConnect != null)
+                    ErrorConnect(this, EventArgs.Empty);
             }
         }
 
