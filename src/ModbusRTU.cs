@@ -325,9 +325,9 @@ namespace DT32_Configurator
                   - В первом буфере формирует запрос
                   - второй буфер получает ответ*/
                 byte[] msg = new byte[8];
-                // Assumes one data byte for each 8 inputs, rounded down, plus one. For 16 inputs
-                // that gives 6 + 2 = 8 bytes, but a count divisible by 8 leaves one byte spare.
-                byte[] response = new byte[6 + CountInput / 8];
+                // Address, function, byte count, one data byte for each 8 inputs rounded up, then
+                // CRC. For 16 inputs that gives 5 + 2 = 7 bytes.
+                byte[] response = new byte[5 + (CountInput + 7) / 8];
                 BuildMessage(address, (byte)0x02, start, CountInput, ref msg);
 
                 //Отсылаем запрос
@@ -397,7 +397,7 @@ namespace DT32_Configurator
                   - В первом буфере формирует запрос
                   - второй буфер получает ответ*/
                 byte[] msg = new byte[8];
-                byte[] response = new byte[6 + CountInput / 8];
+                byte[] response = new byte[5 + (CountInput + 7) / 8];
                 BuildMessage(address, (byte)0x01, start, CountInput, ref msg);
 
                 //Отсылаем запрос

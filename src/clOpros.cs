@@ -119,15 +119,17 @@ namespace DT32_Configurator
                                 StartRegister = 11;
                                 Count = 20;
                                 short[] Data1 = new short[Count];
-                                // The result is not checked before conversion. On failure Data1
-                                // stays all zero, so every reading in this half becomes 0.
+                                // A failed read keeps the last readings.
                                 ret = modbusMaster.ReadHoldingRegisters(tm_addr, StartRegister, Count, ref Data1);
-                                for (i = 0; i < 20; i++)
+                                if (ret == true)
                                 {
-                                    dt32.Temperature[i] = (float)Data1[i];
-                                    // Registers hold tenths of a degree: a raw value of 235 gives
-                                    // 23.5, and -52 gives -5.2.
-                                    dt32.Temperature[i] /= 10.0f;
+                                    for (i = 0; i < 20; i++)
+                                    {
+                                        dt32.Temperature[i] = (float)Data1[i];
+                                        // Registers hold tenths of a degree: a raw value of 235 gives
+                                        // 23.5, and -52 gives -5.2.
+                                        dt32.Temperature[i] /= 10.0f;
+                                    }
                                 }
                                 dt32.op = OperationDT32.ReadTemperature2;
                                 break;
@@ -137,10 +139,13 @@ namespace DT32_Configurator
                                 Count = 20;
                                 short[] Data2 = new short[Count];
                                 ret = modbusMaster.ReadHoldingRegisters(tm_addr, StartRegister, Count, ref Data2);
-                                for (i = 0; i < 20; i++)
+                                if (ret == true)
                                 {
-                                    dt32.Temperature[i + 20] = (float)Data2[i];
-                                    dt32.Temperature[i + 20] /= 10.0f;
+                                    for (i = 0; i < 20; i++)
+                                    {
+                                        dt32.Temperature[i + 20] = (float)Data2[i];
+                                        dt32.Temperature[i + 20] /= 10.0f;
+                                    }
                                 }
                                 dt32.op = OperationDT32.ReadTemperature1;
                                 break;
@@ -150,16 +155,19 @@ namespace DT32_Configurator
                                 Count = 5;
                                 short[] DR1 = new short[Count];
                                 ret = modbusMaster.ReadHoldingRegisters(tm_addr, StartRegister, Count, ref DR1);
-                                // The high byte of the first register is the hardware version and
-                                // the low byte is the firmware version. For example, 0x0203 gives
-                                // hardware 2 and firmware 3.
-                                dt32.setting.VerHard = DR1[0] >> 8;
-                                dt32.setting.VerFW = DR1[0] & 0xff;
-                                dt32.setting.mbAddr = DR1[1];
-                                dt32.setting.BaudRate = DR1[2];
-                                // Register 4 is skipped here; it is the register that the sensor
-                                // search writes to.
-                                dt32.setting.CountSensor = DR1[4];
+                                if (ret == true)
+                                {
+                                    // The high byte of the first register is the hardware version and
+                                    // the low byte is the firmware version. For example, 0x0203 gives
+                                    // hardware 2 and firmware 3.
+                                    dt32.setting.VerHard = DR1[0] >> 8;
+                                    dt32.setting.VerFW = DR1[0] & 0xff;
+                                    dt32.setting.mbAddr = DR1[1];
+                                    dt32.setting.BaudRate = DR1[2];
+                                    // Register 4 is skipped here; it is the register that the sensor
+                                    // search writes to.
+                                    dt32.setting.CountSensor = DR1[4];
+                                }
                                 dt32.op = OperationDT32.ReadSetting2;
                                 break;
 

@@ -49,14 +49,14 @@ namespace DT32_Configurator.Tests
         }
 
         [Fact]
-        public void WritesCoilsAndReadsBits()
+        public void WritesCoilsAndReadsSixteenBits()
         {
             Assert.True(modbus.PresetCoilStatus(1, 9, true));
             byte[] coils = new byte[2];
-            Assert.True(modbus.ReadCoilRegister(1, 0, 10, ref coils), modbus.modbusStatus);
+            Assert.True(modbus.ReadCoilRegister(1, 0, 16, ref coils), modbus.modbusStatus);
             Assert.Equal(new byte[] { 0, 2 }, coils);
             byte[] inputs = new byte[2];
-            Assert.True(modbus.ReadInputRegister(1, 0, 10, ref inputs), modbus.modbusStatus);
+            Assert.True(modbus.ReadInputRegister(1, 0, 16, ref inputs), modbus.modbusStatus);
             Assert.Equal(new byte[] { 0, 2 }, inputs);
         }
 
