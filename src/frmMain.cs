@@ -15,7 +15,8 @@ namespace DT32_Configurator
         private clINI ini;
         private clLog log;
         private OperationDT32 lastOp;   // Операция, ожидавшая при прошлом опросе
-        private bool closing;
+        private bool closing;           // Окно закрывается: в него больше не пишем
+        private object lockClosing = new object();
 
         internal ComboBox cbPort = new ComboBox();
         internal ComboBox cbSpeed = new ComboBox();
@@ -115,7 +116,7 @@ namespace DT32_Configurator
         // События опроса приходят из потока опроса: окно обновляется в своём потоке
         private void Post(MethodInvoker action)
         {
-            lock (lbStatus)
+            lock (lockClosing)
             {
                 if (closing == false)
                     BeginInvoke(action);
@@ -183,7 +184,7 @@ namespace DT32_Configurator
 
         private void frmMain_HandleDestroyed(object sender, EventArgs e)
         {
-            lock (lbStatus)
+            lock (lockClosing)
                 closing = true;
             opros.Stop();
         }
@@ -196,16 +197,13 @@ namespace DT32_Configurator
 
         private void opros_CompleteSearch(object sender, EventArgs e)
         {
+            byte addr = opros.SearchCurrentAddr;
             if (opros.SearchAddr == true)
-            {
-                byte addr = opros.SearchCurrentAddr;
                 Post(delegate { lbStatus.Text = "Searching: address " + addr; });
-            }
             else if (opros.SearchAddrOk == true)
             {
-                opros.dt32.Address = opros.SearchCurrentAddr;
+                opros.dt32.Address = addr;
                 opros.dt32.op = OperationDT32.ReadSetting1;
-                byte addr = opros.SearchCurrentAddr;
                 Post(delegate { nudAddr.Value = addr; });
                 Report("Device found at address " + addr);
             }
