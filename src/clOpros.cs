@@ -306,7 +306,8 @@ namespace DT32_Configurator
 
         /// <summary>
         /// Opens the port and starts the poll thread. If the port cannot be opened, _process is
-        /// cleared, ErrorConnect is raised and no thread starts.
+        /// cleared, ErrorConnect is raised and no thread starts; a port that fails while polling
+        /// stops the poll the same way.
         /// </summary>
         public void Start()
         {
@@ -314,7 +315,24 @@ namespace DT32_Configurator
             {
                 _process = true;
                 transport.Open(); // открываем порт
-                Thread ReadT = new Thread(MeasurementLoop);
+                Thread ReadT = new Thread(delegate ()
+                {
+                    try
+                    {
+                        MeasurementLoop();
+                    }
+                    catch (Exception)
+                    {
+                        // The port failed while polling, for example the adapter was pulled out.
+                        // Unless Stop caused it, polling ends as when the port does not open.
+                        if (_process == true)
+                        {
+                            Stop();
+                            if (ErrorConnect != null)
+                                ErrorConnect(this, EventArgs.Empty);
+                        }
+                    }
+                });
                 ReadT.Start();
             }
             catch (Exception)

@@ -192,6 +192,7 @@ namespace DT32_Configurator
         // -------------------------------------------------------------------------------------------
         private void opros_ErrorConnect(object sender, EventArgs e)
         {
+            setting.Connect = false;
             Report("Cannot open port " + opros.transport.PortName);
         }
 

@@ -154,6 +154,17 @@ namespace DT32_Configurator.Tests
                 Assert.True(Device.Wait(() => form.lbStatus.Text == "Cannot open port /nonexistent/ttyDT32"));
                 Assert.Contains("Cannot open port /nonexistent/ttyDT32", File.ReadAllText(LogPath));
             }
+            // A port that fails while polling, as when its adapter is pulled out, is reported the same way.
+            Device device = new Device();
+            using (frmMain form = Open(device.Port, 1))
+            {
+                Click(form, "Connect");
+                Assert.True(Device.Wait(() => "23.5".Equals(Cell(form, 0, 1))));
+                device.Dispose();
+                Assert.True(Device.Wait(() => form.lbStatus.Text == "Cannot open port " + device.Port), form.lbStatus.Text);
+                Assert.False(form.setting.Connect);
+                Assert.False(form.opros.transport.IsOpen);
+            }
         }
     }
 }
