@@ -111,8 +111,9 @@ namespace DT32_Configurator
                         byte Count;
 
                         // Each case does one Modbus transaction and picks the next op.
-                        // Temperatures alternate 1 and 2; settings run 1, 2, 3 and then go to
-                        // temperatures; writing runs 1, 2, 3 and then goes to temperatures.
+                        // Temperatures alternate 1 and 2; settings run 1, 2, 3, each repeated until
+                        // it reads, and then go to temperatures; writing runs 1, 2, 3 and then goes
+                        // to temperatures.
                         switch (dt32.op)
                         {
                             case OperationDT32.ReadTemperature1:
@@ -167,8 +168,8 @@ namespace DT32_Configurator
                                     // Register 4 is skipped here; it is the register that the sensor
                                     // search writes to.
                                     dt32.setting.CountSensor = DR1[4];
+                                    dt32.op = OperationDT32.ReadSetting2;
                                 }
-                                dt32.op = OperationDT32.ReadSetting2;
                                 break;
 
                             case OperationDT32.ReadSetting2:
@@ -183,9 +184,8 @@ namespace DT32_Configurator
                                     {
                                         dt32.setting.LogicNumber[i] = DT32_2[i];
                                     }
+                                    dt32.op = OperationDT32.ReadSetting3;
                                 }
-
-                                dt32.op = OperationDT32.ReadSetting3;
                                 break;
 
                             case OperationDT32.ReadSetting3:
@@ -204,9 +204,8 @@ namespace DT32_Configurator
                                     // correctly, so the full settings set has been read at least
                                     // once.
                                     dt32.Status = 1;
+                                    dt32.op = OperationDT32.ReadTemperature1;
                                 }
-
-                                dt32.op = OperationDT32.ReadTemperature1;
                                 break;
 
                             case OperationDT32.SearshSensors:

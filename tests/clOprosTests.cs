@@ -38,5 +38,28 @@ namespace DT32_Configurator.Tests
                 }
             }
         }
+
+        [Fact]
+        public void MissedFirstSettingsReadIsRepeated()
+        {
+            using (Device device = new Device())
+            {
+                clOpros opros = new clOpros(new SerialPort(device.Port, 9600), new clLog(Path.GetTempFileName()));
+                // The first settings read gets no answer, the following ones do.
+                opros.dt32.Address = 99;
+                opros.Complete += delegate { opros.dt32.Address = 1; };
+                opros.Start();
+                try
+                {
+                    Assert.True(Device.Wait(() => opros.dt32.Status == 1));
+                    Assert.Equal(3, opros.dt32.setting.VerFW);
+                    Assert.Equal(1, opros.dt32.setting.mbAddr);
+                }
+                finally
+                {
+                    opros.Stop();
+                }
+            }
+        }
     }
 }
