@@ -8,6 +8,7 @@ namespace DT32_Configurator
     public class clOpros
     {
         private object lockThis = new object();
+        private object lockPort = new object();    // Held by Stop and CheckPort: no reopening after Stop
         public clDT32 dt32;
 
         public bool _process;
@@ -62,8 +63,11 @@ namespace DT32_Configurator
         // -------------------------------------------------------------------------------
         public bool CheckPort()
         {
-            if (transport.IsOpen == false)
-                transport.Open();
+            lock (lockPort)
+            {
+                if (_process == true && transport.IsOpen == false)
+                    transport.Open();
+            }
             return true;
         }
         // Главный цикл измерения
@@ -344,10 +348,13 @@ namespace DT32_Configurator
 
         public void Stop()
         {
-            _process = false;
-            // Closing the port makes any transfer in progress fail, which lets the loop reach its
-            // _process check.
-            transport.Close(); // прерываем порт
+            lock (lockPort)
+            {
+                _process = false;
+                // Closing the port makes any transfer in progress fail, which lets the loop reach its
+                // _process check.
+                transport.Close(); // прерываем порт
+            }
         }
     }
 }
