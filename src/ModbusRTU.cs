@@ -39,7 +39,6 @@ namespace DT32_Configurator
         private void GetCRC(byte[] message, ref byte[] CRC)
         {
             ushort CRCFull = 0xFFFF;
-            byte CRCHigh = 0xFF, CRCLow = 0xFF;
             char CRCLSB;
 
 
@@ -57,8 +56,8 @@ namespace DT32_Configurator
                 }
             }
             // The CRC is sent low byte first, so CRC[0] is the low byte and CRC[1] the high byte.
-            CRC[1] = CRCHigh = (byte)((CRCFull >> 8) & 0xFF);
-            CRC[0] = CRCLow = (byte)(CRCFull & 0xFF);
+            CRC[1] = (byte)((CRCFull >> 8) & 0xFF);
+            CRC[0] = (byte)(CRCFull & 0xFF);
         }
         //Функция построения запроса
         public void BuildMessage(byte address, byte type, ushort register, ref byte[] message)
@@ -127,7 +126,7 @@ namespace DT32_Configurator
                 msg[4] = (byte)(value >> 8);
                 msg[5] = (byte)(value);
                 //Стоим массив запросов
-                BuildMessage(address, (byte)0x06, register, ref msg);
+                BuildMessage(address, 0x06, register, ref msg);
 
                 //Отсылаем запрос
                 try
@@ -184,7 +183,7 @@ namespace DT32_Configurator
                 }
 
                 //Стоим массив запросов
-                BuildMessage(address, (byte)0x10, start, registers, ref msg);
+                BuildMessage(address, 0x10, start, registers, ref msg);
                 //Отсылаем запрос
                 try
                 {
@@ -196,10 +195,8 @@ namespace DT32_Configurator
 
                     int ret = 0;
                     int timeout = 500;
-                    int start1 = 0;
-                    int stime = 0;
-                    start1 = Environment.TickCount;
-                    stime = Environment.TickCount - start1;
+                    int start1 = Environment.TickCount;
+                    int stime = Environment.TickCount - start1;
                     // Polls until the timeout ends, even after the reply has arrived. Only an
                     // exact byte count is accepted, so a short or long reply counts as no reply.
                     while (stime < timeout)
@@ -253,7 +250,7 @@ namespace DT32_Configurator
                 // Function 03 reply: address, function, byte count, 2 bytes per register, then
                 // CRC. For 20 registers that is 5 + 40 = 45 bytes.
                 byte[] response = new byte[5 + 2 * registers];
-                BuildMessage(address, (byte)0x03, start, registers, ref msg);
+                BuildMessage(address, 0x03, start, registers, ref msg);
 
                 //Отсылаем запрос
                 try
@@ -266,10 +263,8 @@ namespace DT32_Configurator
 
                     int ret = 0;
                     int timeout = 300;
-                    int start1 = 0;
-                    int stime = 0;
-                    start1 = Environment.TickCount;
-                    stime = Environment.TickCount - start1;
+                    int start1 = Environment.TickCount;
+                    int stime = Environment.TickCount - start1;
                     while (stime < timeout)
                     {
                         stime = Environment.TickCount - start1;
@@ -328,7 +323,7 @@ namespace DT32_Configurator
                 // Address, function, byte count, one data byte for each 8 inputs rounded up, then
                 // CRC. For 16 inputs that gives 5 + 2 = 7 bytes.
                 byte[] response = new byte[5 + (CountInput + 7) / 8];
-                BuildMessage(address, (byte)0x02, start, CountInput, ref msg);
+                BuildMessage(address, READ_INPUT_STATUS, start, CountInput, ref msg);
 
                 //Отсылаем запрос
                 try
@@ -341,10 +336,8 @@ namespace DT32_Configurator
 
                     int ret = 0;
                     int timeout = 200;
-                    int start1 = 0;
-                    int stime = 0;
-                    start1 = Environment.TickCount;
-                    stime = Environment.TickCount - start1;
+                    int start1 = Environment.TickCount;
+                    int stime = Environment.TickCount - start1;
                     while (stime < timeout)
                     {
                         stime = Environment.TickCount - start1;
@@ -398,7 +391,7 @@ namespace DT32_Configurator
                   - второй буфер получает ответ*/
                 byte[] msg = new byte[8];
                 byte[] response = new byte[5 + (CountInput + 7) / 8];
-                BuildMessage(address, (byte)0x01, start, CountInput, ref msg);
+                BuildMessage(address, READ_COIL_STATUS, start, CountInput, ref msg);
 
                 //Отсылаем запрос
                 try
@@ -411,10 +404,8 @@ namespace DT32_Configurator
 
                     int ret = 0;
                     int timeout = 200;
-                    int start1 = 0;
-                    int stime = 0;
-                    start1 = Environment.TickCount;
-                    stime = Environment.TickCount - start1;
+                    int start1 = Environment.TickCount;
+                    int stime = Environment.TickCount - start1;
                     while (stime < timeout)
                     {
                         stime = Environment.TickCount - start1;
