@@ -73,7 +73,6 @@ namespace DT32_Configurator
         // Главный цикл измерения
         private void MeasurementLoop()
         {
-            bool er=false;
             bool search = false;
             ErrorCount = 0;
             while (_process == true)
@@ -128,9 +127,9 @@ namespace DT32_Configurator
                                 ret = modbusMaster.ReadHoldingRegisters(tm_addr, StartRegister, Count, ref Data1);
                                 if (ret == true)
                                 {
-                                    for (i = 0; i < 20; i++)
+                                    for (i = 0; i < Count; i++)
                                     {
-                                        dt32.Temperature[i] = (float)Data1[i];
+                                        dt32.Temperature[i] = Data1[i];
                                         // Registers hold tenths of a degree: a raw value of 235 gives
                                         // 23.5, and -52 gives -5.2.
                                         dt32.Temperature[i] /= 10.0f;
@@ -146,9 +145,9 @@ namespace DT32_Configurator
                                 ret = modbusMaster.ReadHoldingRegisters(tm_addr, StartRegister, Count, ref Data2);
                                 if (ret == true)
                                 {
-                                    for (i = 0; i < 20; i++)
+                                    for (i = 0; i < Count; i++)
                                     {
-                                        dt32.Temperature[i + 20] = (float)Data2[i];
+                                        dt32.Temperature[i + 20] = Data2[i];
                                         dt32.Temperature[i + 20] /= 10.0f;
                                     }
                                 }
@@ -179,14 +178,14 @@ namespace DT32_Configurator
                             case OperationDT32.ReadSetting2:
                                 StartRegister = 51;
                                 Count = 20;
-                                short[] DT32_2 = new short[Count];
-                                ret = modbusMaster.ReadHoldingRegisters(tm_addr, StartRegister, Count, ref DT32_2);
+                                short[] DR2 = new short[Count];
+                                ret = modbusMaster.ReadHoldingRegisters(tm_addr, StartRegister, Count, ref DR2);
 
                                 if (ret == true)
                                 {
-                                    for (i = 0; i < 20; i++)
+                                    for (i = 0; i < Count; i++)
                                     {
-                                        dt32.setting.LogicNumber[i] = DT32_2[i];
+                                        dt32.setting.LogicNumber[i] = DR2[i];
                                     }
                                     dt32.op = OperationDT32.ReadSetting3;
                                 }
@@ -195,14 +194,14 @@ namespace DT32_Configurator
                             case OperationDT32.ReadSetting3:
                                 StartRegister = 71;
                                 Count = 20;
-                                short[] DT32_3 = new short[Count];
-                                ret = modbusMaster.ReadHoldingRegisters(tm_addr, StartRegister, Count, ref DT32_3);
+                                short[] DR3 = new short[Count];
+                                ret = modbusMaster.ReadHoldingRegisters(tm_addr, StartRegister, Count, ref DR3);
 
                                 if (ret == true)
                                 {
-                                    for (i = 0; i < 20; i++)
+                                    for (i = 0; i < Count; i++)
                                     {
-                                        dt32.setting.LogicNumber[i + 20] = DT32_3[i];
+                                        dt32.setting.LogicNumber[i + 20] = DR3[i];
                                     }
                                     // Status becomes 1 only after the last settings block reads
                                     // correctly, so the full settings set has been read at least
@@ -228,7 +227,7 @@ namespace DT32_Configurator
                                 StartRegister = 51;
                                 Count = 20;
                                 short[] data31 = new short[Count];
-                                for (i = 0; i < 20; i++)
+                                for (i = 0; i < Count; i++)
                                 {
                                     data31[i] = dt32.setting.LogicNumber[i];
                                 }
@@ -240,7 +239,7 @@ namespace DT32_Configurator
                                 StartRegister = 71;
                                 Count = 20;
                                 short[] data32 = new short[Count];
-                                for (i = 0; i < 20; i++)
+                                for (i = 0; i < Count; i++)
                                 {
                                     data32[i] = dt32.setting.LogicNumber[i + 20];
                                 }
@@ -265,43 +264,40 @@ namespace DT32_Configurator
                                 break;
                         }
                         error = !ret;
-                        er = error;
                     }
                 }
 
                 if (Complete != null)
                 {
+                    PortOpen = transport.IsOpen;
+                    // During a search, a failed reply moves to the next address up to 255. The
+                    // first address that answers ends the search with SearchAddrOk set.
+                    if (search == true)
                     {
-                        PortOpen = transport.IsOpen;
-                        // During a search, a failed reply moves to the next address up to 255. The
-                        // first address that answers ends the search with SearchAddrOk set.
-                        if (search == true)
+                        if (error == true)
                         {
-                            if (error == true)
-                            {
-                                if (SearchCurrentAddr < 255)
-                                    SearchCurrentAddr++;
-                                else
-                                    SearchAddr = false;
-
-                            }
+                            if (SearchCurrentAddr < 255)
+                                SearchCurrentAddr++;
                             else
-                            {
                                 SearchAddr = false;
-                                SearchAddrOk = true;
-                            }
-                            // CompleteSearch is raised without a null check, so a handler must be
-                            // attached before SearchAddr is set.
-                            CompleteSearch(this, EventArgs.Empty);
+
                         }
                         else
                         {
-                            if (error == true)
-                                ErrorCount++;
-                            else
-                                ErrorCount = 0;
-                            Complete(this, EventArgs.Empty);
+                            SearchAddr = false;
+                            SearchAddrOk = true;
                         }
+                        // CompleteSearch is raised without a null check, so a handler must be
+                        // attached before SearchAddr is set.
+                        CompleteSearch(this, EventArgs.Empty);
+                    }
+                    else
+                    {
+                        if (error == true)
+                            ErrorCount++;
+                        else
+                            ErrorCount = 0;
+                        Complete(this, EventArgs.Empty);
                     }
                 }
             }
