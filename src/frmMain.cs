@@ -40,7 +40,7 @@ namespace DT32_Configurator
             // Пустое значение оставляет значение clSetting по умолчанию
             setting.ComPortName = ReadSetting("Name", setting.ComPortName);
             setting.BaudRate = int.Parse(ReadSetting("BaudRate", setting.BaudRate.ToString()));
-            setting.mbAddrRele = int.Parse(ReadSetting("Address", setting.mbAddrRele.ToString()));
+            setting.mbAddr = int.Parse(ReadSetting("Address", setting.mbAddr.ToString()));
 
             Text = "DT32 Configurator";
             Width = 700;
@@ -54,7 +54,7 @@ namespace DT32_Configurator
             cbSpeed.Width = 80;
             nudAddr.Minimum = 1;
             nudAddr.Maximum = 255;
-            nudAddr.Value = setting.mbAddrRele;
+            nudAddr.Value = setting.mbAddr;
             nudAddr.Width = 60;
 
             panel.Dock = DockStyle.Top;
@@ -103,7 +103,7 @@ namespace DT32_Configurator
         {
             ini.WritePrivateString("Port", "Name", setting.ComPortName);
             ini.WritePrivateString("Port", "BaudRate", setting.BaudRate.ToString());
-            ini.WritePrivateString("Port", "Address", setting.mbAddrRele.ToString());
+            ini.WritePrivateString("Port", "Address", setting.mbAddr.ToString());
         }
 
         private void AddButton(String text, EventHandler click)
@@ -136,17 +136,17 @@ namespace DT32_Configurator
                 return;
             setting.ComPortName = cbPort.Text;
             setting.BaudRate = cbSpeed.SelectedIndex;
-            setting.mbAddrRele = (int)nudAddr.Value;
+            setting.mbAddr = (int)nudAddr.Value;
             SaveSetting();
 
             opros.transport.PortName = setting.ComPortName;
             opros.transport.BaudRate = BaudRates[setting.BaudRate];
             opros.dt32 = new clDT32();
-            opros.dt32.Address = (byte)setting.mbAddrRele;
+            opros.dt32.Address = (byte)setting.mbAddr;
             opros.Start();
             setting.Connect = opros._process;
             if (setting.Connect == true)
-                Report("Connected to " + setting.ComPortName + " at " + BaudRates[setting.BaudRate] + ", address " + setting.mbAddrRele);
+                Report("Connected to " + setting.ComPortName + " at " + BaudRates[setting.BaudRate] + ", address " + setting.mbAddr);
         }
 
         private void btDisconnect_Click(object sender, EventArgs e)
@@ -226,10 +226,10 @@ namespace DT32_Configurator
                 dt32.WriteSettingEnd = false;
                 dt32.Address = (byte)dt32.setting.mbAddr;
                 opros.SetBaudRate(BaudRates[dt32.setting.BaudRate]);
-                setting.mbAddrRele = dt32.setting.mbAddr;
+                setting.mbAddr = dt32.setting.mbAddr;
                 setting.BaudRate = dt32.setting.BaudRate;
                 SaveSetting();
-                Report("Settings written: address " + setting.mbAddrRele + ", speed " + BaudRates[setting.BaudRate]);
+                Report("Settings written: address " + setting.mbAddr + ", speed " + BaudRates[setting.BaudRate]);
             }
             // Настройки прочитаны, когда после ReadSetting3 опрос перешёл к температурам
             bool settingsRead = lastOp == OperationDT32.ReadSetting3 && dt32.op == OperationDT32.ReadTemperature1;

@@ -94,7 +94,7 @@ namespace DT32_Configurator.Tests
                 Assert.True(Device.Wait(() => polls >= written + 2));
                 Assert.Equal(0, form.opros.ErrorCount);
                 Assert.Equal(19200, form.opros.transport.BaudRate);
-                Assert.Equal(9, form.setting.mbAddrRele);
+                Assert.Equal(9, form.setting.mbAddr);
 
                 Click(form, "Disconnect");
                 Click(form, "Connect");
