@@ -3,8 +3,8 @@ namespace DT32_Configurator
     public class clDT32
     {
         public int Status;
-        public bool SerarschSensors;
-        public bool SerarschSensorsEnd;
+        public bool SearchSensors;
+        public bool SearchSensorsEnd;
         public bool WriteSetting;
         public bool WriteSettingEnd;
         public byte Address;
@@ -14,7 +14,7 @@ namespace DT32_Configurator
         public clDT32()
         {
             Status = 0;
-            SerarschSensors = false;
+            SearchSensors = false;
             WriteSetting = false;
             WriteSettingEnd = false;
             op = OperationDT32.ReadSetting1;

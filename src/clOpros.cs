@@ -91,9 +91,9 @@ namespace DT32_Configurator
 
                         // Each request flag is cleared here as it is taken, so a flag set once
                         // starts its sequence only once.
-                        if (dt32.SerarschSensors == true)
+                        if (dt32.SearchSensors == true)
                         {
-                            dt32.SerarschSensors = false;
+                            dt32.SearchSensors = false;
                             dt32.op = OperationDT32.SearshSensors;
                         }
                         // Если нужно сохранить настройки
@@ -220,7 +220,7 @@ namespace DT32_Configurator
                                 ret = modbusMaster.PresetSingleRegister(tm_addr, StartRegister, 1);
                                 Thread.Sleep(2000);
                                 dt32.op = OperationDT32.ReadSetting1;
-                                dt32.SerarschSensorsEnd = true;
+                                dt32.SearchSensorsEnd = true;
                                 break;
 
                             case OperationDT32.WriteSetting1:

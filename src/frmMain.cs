@@ -167,7 +167,7 @@ namespace DT32_Configurator
 
         private void btSearchSensors_Click(object sender, EventArgs e)
         {
-            opros.dt32.SerarschSensors = true;
+            opros.dt32.SearchSensors = true;
             lbStatus.Text = "Searching for sensors...";
         }
 
@@ -215,9 +215,9 @@ namespace DT32_Configurator
         private void opros_Complete(object sender, EventArgs e)
         {
             clDT32 dt32 = opros.dt32;
-            if (dt32.SerarschSensorsEnd == true)
+            if (dt32.SearchSensorsEnd == true)
             {
-                dt32.SerarschSensorsEnd = false;
+                dt32.SearchSensorsEnd = false;
                 Report("Sensor search done");
             }
             if (dt32.WriteSettingEnd == true)
